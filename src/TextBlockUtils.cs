@@ -94,7 +94,7 @@ public static class TextBlockUtils
             // The copy of the text carries over the source font settings so it looks the same. The
             // source Style is reused only when it targets TextBlock exactly; any other style would
             // fail when applied to the new TextBlock.
-            textBlock.ToolTip = new WPFToolTip
+            textBlock.ToolTip = new FullNameInfoTip
             {
                 Padding = new Thickness(5),
                 HorizontalOffset = -5,

@@ -58,7 +58,7 @@ namespace BelsaTra.GarmeRix
 			Win32Structures.POINT pos = new Win32Structures.POINT();
 			try
 			{
-				User32.GetCursorPos(ref pos);
+				User32.GetCursorPos(out pos);
 				var rowUnderCursor = this.InputHitTest(this.PointFromScreen(new System.Windows.Point(pos.x, pos.y))) as DependencyObject;
 				// True only when the nearest WPFListBoxItem ancestor of the hit element is this
 				// one.

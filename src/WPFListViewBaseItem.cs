@@ -41,7 +41,7 @@ namespace BelsaTra.GarmeRix
             User32.GetCursorPos(out pt);
             var relativePosition = this.PointFromScreen(new Point(pt.x, pt.y));
             var hitTestRes = this.InputHitTest(relativePosition) as DependencyObject;
-            WPFListBoxItem listBoxItem = hitTestRes == null ? null : hitTestRes.FindVisualAncestorByType<WPFListBoxItem>();
+            ListBoxItem listBoxItem = hitTestRes == null ? null : hitTestRes.FindVisualAncestorByType<ListBoxItem>();
             // True only when the nearest list box item above the hit element is this one, so
             // hovering a nested item inside it does not count.
             IsMouseReallyOver = (listBoxItem == this);
@@ -65,7 +65,7 @@ namespace BelsaTra.GarmeRix
                 User32.GetCursorPos(out pt);
                 var relativePosition = this.PointFromScreen(new Point(pt.x, pt.y));
                 var hitTestRes = this.InputHitTest(relativePosition) as DependencyObject;
-                WPFListBoxItem listBoxItem = hitTestRes == null ? null : hitTestRes.FindVisualAncestorByType<WPFListBoxItem>();
+                ListBoxItem listBoxItem = hitTestRes == null ? null : hitTestRes.FindVisualAncestorByType<ListBoxItem>();
                 isMouseReallyOver = (listBoxItem == this);
             }
             catch (Exception)

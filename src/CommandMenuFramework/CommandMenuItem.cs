@@ -1103,7 +1103,7 @@ namespace BelsaTra.GarmeRix.CommandMenuFramework {
       #endregion IComparer implementation
     }
 
-    private class WrapperCommand : RelayCommand {
+    protected class WrapperCommand : RelayCommand {
 
       public WrapperCommand(ICommand command, CommandMenuItem commandMenuItem) : base(() => OnExecute(command, commandMenuItem), () => CanExecute(command, commandMenuItem)) {
         Command = command;

@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace BelsaTra.GarmeRix
+{
+    public class WPFTreeView : TreeView
+    {
+    }
+}

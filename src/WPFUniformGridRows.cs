@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace BelsaTra.GarmeRix
+{
+    public partial class WPFUniformGrid
+    {
+        /// <summary>
+        /// Columns 0 with Rows above 0: the vertical twin of MeasureH. Children fill a column top
+        /// to bottom, each row height / Rows tall; a column is as wide as its widest child.
+        /// </summary>
+        private Size MeasureV(Size availableSize)
+        {
+            var rowHeight = availableSize.Height / this.Rows;
+            double widthSoFar = 0.0;
+            double columnWidth = 0.0;
+            var rowSoFar = 0;
+
+            foreach (UIElement child in this.Children)
+            {
+                if (child.Visibility == Visibility.Collapsed)
+                {
+                    continue;
+                }
+
+                int rs = Math.Max(1, Math.Min(Grid.GetRowSpan(child), this.Rows));
+                child.Measure(new Size(Double.PositiveInfinity, rowHeight * rs));
+
+                if (rowSoFar + rs > this.Rows)
+                {
+                    widthSoFar += columnWidth;
+                    columnWidth = 0.0;
+                    rowSoFar = 0;
+                }
+
+                columnWidth = Math.Max(columnWidth, child.DesiredSize.Width);
+                rowSoFar += rs;
+            }
+
+            return new Size(widthSoFar + columnWidth, availableSize.Height);
+        }
+
+        /// <summary>
+        /// Must wrap exactly as MeasureV does, because the column widths come from the DesiredSize
+        /// computed there.
+        /// </summary>
+        private Size ArrangeV(Size finalSize)
+        {
+            var rowHeight = finalSize.Height / this.Rows;
+            double widthSoFar = 0.0;
+            var rowSoFar = 0;
+            var ch = new List<UIElement>();
+            Action changeColumn = () =>
+            {
+                var w = ch.Max(x => x.DesiredSize.Width);
+
+                rowSoFar = 0;
+                foreach (var child in ch)
+                {
+                    int rs = Math.Max(1, Math.Min(Grid.GetRowSpan(child), this.Rows));
+                    child.Arrange(new Rect(widthSoFar, rowSoFar * rowHeight, w, rs * rowHeight));
+                    rowSoFar += rs;
+                }
+
+                widthSoFar += w;
+                rowSoFar = 0;
+                ch.Clear();
+            };
+
+            foreach (UIElement child in this.Children)
+            {
+                if (child.Visibility == Visibility.Collapsed)
+                {
+                    continue;
+                }
+
+                var rs = Math.Max(1, Math.Min(Grid.GetRowSpan(child), this.Rows));
+                if (rowSoFar + rs > this.Rows)
+                {
+                    changeColumn();
+                }
+
+                rowSoFar += rs;
+                ch.Add(child);
+            }
+
+            if (ch.Count > 0)
+            {
+                changeColumn();
+            }
+
+            return finalSize;
+        }
+
+        /// <summary>
+        /// Rows and Columns both above 0: children wrap by ColumnSpan as in MeasureH, but every row
+        /// is height / Rows tall, or as tall as the tallest child when the height is unlimited.
+        /// </summary>
+        private Size MeasureBoth(Size availableSize)
+        {
+            var columnWidth = availableSize.Width / this.Columns;
+            var rowHeight = availableSize.Height / this.Rows;
+            double tallest = 0.0;
+
+            foreach (UIElement child in this.Children)
+            {
+                if (child.Visibility == Visibility.Collapsed)
+                {
+                    continue;
+                }
+
+                int cs = Math.Max(1, Math.Min(Grid.GetColumnSpan(child), this.Columns));
+                child.Measure(new Size(columnWidth * cs, rowHeight));
+                tallest = Math.Max(tallest, child.DesiredSize.Height);
+            }
+
+            if (Double.IsPositiveInfinity(rowHeight))
+            {
+                rowHeight = tallest;
+            }
+
+            return new Size(availableSize.Width, this.Rows * rowHeight);
+        }
+
+        private Size ArrangeBoth(Size finalSize)
+        {
+            var columnWidth = finalSize.Width / this.Columns;
+            var rowHeight = finalSize.Height / this.Rows;
+            var row = 0;
+            var colSoFar = 0;
+
+            foreach (UIElement child in this.Children)
+            {
+                if (child.Visibility == Visibility.Collapsed)
+                {
+                    continue;
+                }
+
+                var cs = Math.Max(1, Math.Min(Grid.GetColumnSpan(child), this.Columns));
+                if (colSoFar + cs > this.Columns)
+                {
+                    row++;
+                    colSoFar = 0;
+                }
+
+                child.Arrange(new Rect(colSoFar * columnWidth, row * rowHeight, cs * columnWidth, rowHeight));
+                colSoFar += cs;
+            }
+
+            return finalSize;
+        }
+    }
+}
