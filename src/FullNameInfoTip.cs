@@ -50,10 +50,7 @@ public class FullNameInfoTip : ToolTip
 
     private void Zoom()
     {
-        // The value passed in is ignored; the appZoom resource is read instead and must exist and
-        // be a double, or this throws.
-        var zoom = (double) Application.Current.FindResource("appZoom");
-        LayoutTransform = new ScaleTransform(zoom, zoom);
+        LayoutTransform = new ScaleTransform(ZoomFactor, ZoomFactor);
     }
 
     public static DependencyProperty ResizeModeProperty = DependencyProperty.Register("ResizeMode", typeof(ResizeModeInfoTip), typeof(FullNameInfoTip), new PropertyMetadata(ResizeModeInfoTip.ResizeToDataTemplate));
@@ -63,11 +60,7 @@ public class FullNameInfoTip : ToolTip
         set { SetValue(ResizeModeProperty, value); }
     }
 
-    /// <summary>
-    /// Registered under the name "UseDefaultFontProperty"; XAML styles and bindings must use that
-    /// name.
-    /// </summary>
-    public static DependencyProperty UseDefaultFontProperty = DependencyProperty.Register("UseDefaultFontProperty", typeof(bool), typeof(FullNameInfoTip), new PropertyMetadata(false));
+    public static DependencyProperty UseDefaultFontProperty = DependencyProperty.Register("UseDefaultFont", typeof(bool), typeof(FullNameInfoTip), new PropertyMetadata(false));
     public bool UseDefaultFont
     {
         get { return (bool)GetValue(UseDefaultFontProperty); }

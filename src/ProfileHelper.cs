@@ -23,14 +23,17 @@ namespace BelsaTra.GarmeRix
 				topLevelInitializeXamlComponent = new HpcHelperNET($"InitializeXamlComponent_TOP_LEVEL");
 			}
 			nestingDepth++;
-			// If fn throws, the depth is never decremented and the outer timer is left open.
-			using (new ScopedTraceNET($"{type.Name}.InitializeXamlComponent")) {
-				fn();
+			try {
+				using (new ScopedTraceNET($"{type.Name}.InitializeXamlComponent")) {
+					fn();
+				}
 			}
-			nestingDepth--;
-			if (nestingDepth == 0) {
-				topLevelInitializeXamlComponent.Dispose();
-				topLevelInitializeXamlComponent = null;
+			finally {
+				nestingDepth--;
+				if (nestingDepth == 0) {
+					topLevelInitializeXamlComponent.Dispose();
+					topLevelInitializeXamlComponent = null;
+				}
 			}
 		}
 

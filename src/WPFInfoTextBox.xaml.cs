@@ -99,7 +99,7 @@ namespace BelsaTra.GarmeRix
 				DependencyProperty.Register("MultiLinesHeaderFormat",
 																		typeof(string),
 																		typeof(WPFInfoTextBox),
-																		new FrameworkPropertyMetadata("{0} tracks fro {1}"));
+																		new FrameworkPropertyMetadata("{0} tracks from {1}"));
 		public string MultiLinesHeaderFormat
 		{
 			get { return (string)GetValue(MultiLinesHeaderFormatProperty); }
@@ -385,7 +385,7 @@ namespace BelsaTra.GarmeRix
 		
 		/// <summary>
 		/// If any pattern occurs more than once, the raw text is kept in LinesArray and a summary
-		/// is shown instead, e.g. three matching links give "3 tracks fro Spotify". One or zero
+		/// is shown instead, e.g. three matching links give "3 tracks from Spotify". One or zero
 		/// matches clear LinesArray and join lines with spaces.
 		/// </summary>
 		private string NormilizeText(string inputText)

@@ -41,8 +41,7 @@ namespace BelsaTra.GarmeRix
                 e.Handled = true;
                 e.Effects = DragDropEffects.None;
             }
-            // The drag-over event is passed to the base drag-enter handler, not the drag-over one.
-            base.OnDragEnter(e);
+            base.OnDragOver(e);
         }
         protected override void OnPreviewTextInput(TextCompositionEventArgs e)
         {
