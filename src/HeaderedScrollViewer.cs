@@ -15,6 +15,10 @@ namespace BelsaTra.GarmeRix {
 	}
 
 	public class HeaderedScrollViewer : ScrollViewer {
+		static HeaderedScrollViewer() {
+			DefaultStyleKeyProperty.OverrideMetadata(typeof(HeaderedScrollViewer), new FrameworkPropertyMetadata(typeof(HeaderedScrollViewer)));
+		}
+
 		public static readonly DependencyProperty HeaderProperty = DependencyProperty.RegisterAttached("Header", typeof(object),
 			typeof(HeaderedScrollViewer), new FrameworkPropertyMetadata(null));
 

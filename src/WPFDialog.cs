@@ -23,6 +23,11 @@ namespace BelsaTra.GarmeRix
 		#endregion
 
 		#region .ctor
+		static WPFDialog()
+		{
+			DefaultStyleKeyProperty.OverrideMetadata(typeof(WPFDialog), new FrameworkPropertyMetadata(typeof(WPFDialog)));
+		}
+
 		/// <summary>
 		/// Инициализирует новый экземпляр класса <see cref="WPFDialog"/>.
 		/// </summary>
@@ -285,6 +290,12 @@ namespace BelsaTra.GarmeRix
 			// The caption height follows the border's top margin plus the scaled title bar, so it
 			// is recomputed after the margin changes in either branch.
 			WindowChrome windowChrome = WindowChrome.GetWindowChrome((Window)this);
+			if (windowChrome != null && windowChrome.IsFrozen)
+			{
+				// A chrome set by a style is frozen, so the window takes its own copy to adjust.
+				windowChrome = (WindowChrome)windowChrome.Clone();
+				WindowChrome.SetWindowChrome(this, windowChrome);
+			}
 			if (windowChrome != null)
 			{
 				windowChrome.CaptionHeight = this.parentBorder.Margin.Top + (this.ZoomFactor * this.titleBar.ActualHeight);

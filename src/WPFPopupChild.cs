@@ -15,6 +15,11 @@ namespace BelsaTra.GarmeRix
         #region Methods
 
         #region Constructors
+        static WPFPopupChild()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(WPFPopupChild), new FrameworkPropertyMetadata(typeof(WPFPopupChild)));
+        }
+
         public WPFPopupChild(WPFPopup parentPopup) // constructor
         {
             this.ParentPopup = parentPopup;

@@ -45,6 +45,11 @@ namespace BelsaTra.GarmeRix
         #region Methods
 
         #region Constructors
+        static WPFSpacer()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(WPFSpacer), new FrameworkPropertyMetadata(typeof(WPFSpacer)));
+        }
+
         public WPFSpacer()  // constructor
         {
         }
