@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace GarmeRixExample
+{
+    public partial class App : Application
+    {
+    }
+}
