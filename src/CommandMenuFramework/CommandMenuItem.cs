@@ -776,9 +776,9 @@ namespace BelsaTra.GarmeRix.CommandMenuFramework {
     public ListCollectionView InlineView {
       get {
         if (inlineView == null) {
-          // Requires CommandType to equal Inline exactly. An item combining Inline with other
-          // flags is left out here, while PassDefaultView also excludes it.
-          inlineView = new ListCollectionView(ItemsForViews) { Filter = o => (o as CommandMenuItem)?.CommandType == CommandTypes.Inline && (o as CommandMenuItem).HasRelatedItems };
+          // Takes every item flagged Inline, which PassDefaultView excludes, but for those flagged
+          // FirstSection too, which the first section view shows.
+          inlineView = new ListCollectionView(ItemsForViews) { Filter = o => (o as CommandMenuItem)?.CommandType.HasFlag(CommandTypes.Inline) == true && !(o as CommandMenuItem).CommandType.HasFlag(CommandTypes.FirstSection) && (o as CommandMenuItem).HasRelatedItems };
         }
         return inlineView;
       }
