@@ -172,7 +172,8 @@ namespace BelsaTra.GarmeRix {
 			var addT = AdditionalText?.Trim() ?? "";
 			// If everything fits on one line, the first block is hidden and the single line, minus
 			// the suffix, goes into the second block.
-			if (lines.Count == 1 && addT.Length > 0) {
+			// The fake text ends with AdditionalText as given, so that is the length cut off.
+			if (lines.Count == 1 && addT.Length > 0 && lines[0].Length >= AdditionalText.Length) {
 				firstLineTextBlock.Visibility = Visibility.Collapsed;
 				secondLineTextBlock.Text = lines[0].Substring(0, lines[0].Length - AdditionalText.Length);
 				additionalTextBlock.Text = AdditionalText;
@@ -184,10 +185,10 @@ namespace BelsaTra.GarmeRix {
 
 				string fSecondLine = string.Join("", lines.Skip(LinesCount - 1));
 
-				// If the rest is shorter than the trimmed suffix, it is shown whole and the suffix
-				// block is cleared.
-				if (addT.Length > 0 && fSecondLine.Length >= addT.Length) {
-					secondLineTextBlock.Text = fSecondLine.Substring(0, fSecondLine.Length - addT.Length);
+				// If the rest is shorter than the suffix, it is shown whole and the suffix block is
+				// cleared.
+				if (addT.Length > 0 && fSecondLine.Length >= AdditionalText.Length) {
+					secondLineTextBlock.Text = fSecondLine.Substring(0, fSecondLine.Length - AdditionalText.Length);
 					additionalTextBlock.Text = AdditionalText;
 				} else {
 					secondLineTextBlock.Text = fSecondLine;

@@ -32,7 +32,7 @@ namespace BelsaTra.GarmeRix {
     }
 
     /// <summary>
-    /// Text that parses becomes Value and goes through coercion. Text that does not parse is
+    /// Text that parses becomes Value and goes through coercion. Either way the text is then
     /// replaced by the current Value's formatting. Both parsing and formatting use the current
     /// culture.
     /// </summary>
@@ -42,6 +42,8 @@ namespace BelsaTra.GarmeRix {
       if (Double.TryParse(FormattedValue, out parsedValue))
       {
         this.Value = parsedValue;
+        // Coercion may leave Value as it was, and then no change callback rewrites the text.
+        UpdateFormattedValue(this.Value);
       }
       else
       {

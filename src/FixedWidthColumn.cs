@@ -4,8 +4,8 @@ using System.Windows.Controls;
 namespace BelsaTra.GarmeRix;
 
 /// <summary>
-/// The first width that reaches coercion is stored and returned from then on, so dragging or
-/// setting Width later has no effect.
+/// The first width other than Auto (NaN) that reaches coercion is stored and returned from then
+/// on, so dragging or setting Width later has no effect.
 /// </summary>
 public class FixedWidthColumn : GridViewColumn
 {
@@ -18,9 +18,9 @@ public class FixedWidthColumn : GridViewColumn
     private static object OnCoerceWidth(DependencyObject depObject, object baseValue)
     {
         if (depObject is FixedWidthColumn fwc) {
-            // Only the first call gets here. Setting Width from inside coercion coerces again, but
-            // fixedWidth is already set, so it does not recurse.
-            if (double.IsNaN(fwc.fixedWidth)) {
+            // Only the first width gets here. Setting Width from inside coercion coerces again, but
+            // fixedWidth is already set, so it does not recurse; NaN would, so it is not stored.
+            if (double.IsNaN(fwc.fixedWidth) && !double.IsNaN((double)baseValue)) {
                 fwc.fixedWidth = (double)baseValue;
                 fwc.Width      = fwc.fixedWidth;
             }

@@ -119,6 +119,8 @@ namespace BelsaTra.GarmeRix {
 		/// of 100 gives 40.
 		/// </summary>
 		protected override void OnScrollChanged(ScrollChangedEventArgs e) {
+			// The base raises the ScrollChanged event for its subscribers.
+			base.OnScrollChanged(e);
 			// The lookup runs on every scroll. A template without PART_TheHeader leaves the header
 			// size unchanged.
 			var hdr = Template.FindName("PART_TheHeader", this) as FrameworkElement;

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Collections.Specialized;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Windows.Data;
 using System.Windows.Interactivity;
 using System.Windows.Input;
@@ -180,7 +181,7 @@ namespace BelsaTra.GarmeRix
     /// </summary>
     public static class ListBoxHelper
     {
-        static List<ListBox> _listBoxes = new List<ListBox>();
+        static ConditionalWeakTable<ListBox, object> _listBoxes = new ConditionalWeakTable<ListBox, object>();
 
         #region FirstVisibleIndex
 
@@ -209,18 +210,19 @@ namespace BelsaTra.GarmeRix
 
 			attachFirstVisibleIndexBehaviour(listBox);
 
-			// Scroll to desired position if the value changed manually
-			if (e.OldValue != e.NewValue)
+			// Scroll to desired position if the value changed manually, not by ScrollChanged
+			// writing the index the list already shows
+			if ((Int32)e.NewValue != listBox.GetFirstVisibleIndex())
 				listBox.SetFirstVisibleIndex((Int32)e.NewValue);
         }
 
 		public static void attachFirstVisibleIndexBehaviour(ListBox listBox)
         {
-			// The list stops the ScrollChanged handler from being added more than once per
-			// ListBox. It holds strong references to every ListBox it is given.
-			if (!_listBoxes.Contains(listBox))
+			// The table stops the ScrollChanged handler from being added more than once per
+			// ListBox. It holds its ListBoxes weakly, so a closed one can be freed.
+			if (!_listBoxes.TryGetValue(listBox, out _))
             {
-				_listBoxes.Add(listBox);
+				_listBoxes.Add(listBox, null);
 				if (listBox.IsLoaded)
 					listBox.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler(ScrollChanged));
 				else
@@ -681,7 +683,7 @@ namespace BelsaTra.GarmeRix
                                     this.BoundList.Clear();
                                     var AddRangeMethodInfo = genericListType.GetMethod("AddRange");
                                     AddRangeMethodInfo.Invoke(this.BoundList, new object[] { genericList });
-                                    return;
+                                    break;
                                 }
                             }
                             catch (Exception) { }
@@ -803,13 +805,16 @@ namespace BelsaTra.GarmeRix
         private static void OnIgnoreMouseWheelChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var listBox = d as UIElement;
-            var behavior = new IgnoreMouseWheelBehavior();
-            var hasBehavior = Interaction.GetBehaviors(listBox).OfType<IgnoreMouseWheelBehavior>().Any();
-            // A behavior is attached only when the value is true and none is present. Setting the
-            // value to false does nothing here.
-            if (!hasBehavior && (bool)e.NewValue)
+            var behavior = Interaction.GetBehaviors(listBox).OfType<IgnoreMouseWheelBehavior>().FirstOrDefault();
+            // A behavior is added (and so attached) only when the value is true and none is
+            // present. Setting the value to false removes (and so detaches) it.
+            if (behavior == null && (bool)e.NewValue)
             {
-                behavior.Attach(listBox);
+                Interaction.GetBehaviors(listBox).Add(new IgnoreMouseWheelBehavior());
+            }
+            else if (behavior != null && !(bool)e.NewValue)
+            {
+                Interaction.GetBehaviors(listBox).Remove(behavior);
             }
         }
 

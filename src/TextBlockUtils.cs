@@ -77,7 +77,9 @@ public static class TextBlockUtils
 
     private static void AutoTooltipTextBlock_TextChanged(object sender, EventArgs e)
     {
-        ComputeAutoTooltip(sender as TextBlock);
+        // The new text is not laid out yet, so the check waits until layout has run.
+        var textBlock = sender as TextBlock;
+        textBlock.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, (Action)(() => ComputeAutoTooltip(textBlock)));
     }
 
     /// <summary>
@@ -178,13 +180,40 @@ public static class TextBlockUtils
 
     /// <summary>
     /// Shared by both features. It removes both text hooks whichever feature attached them, and
-    /// removes itself. Size and data-context handlers stay attached.
+    /// removes itself; TextBlock_Loaded adds them again. Size and data-context handlers stay
+    /// attached.
     /// </summary>
     private static void TextBlock_Unloaded(object sender, RoutedEventArgs e)
     {
         (sender as TextBlock).Unloaded -= TextBlock_Unloaded;
         RemoveTextChanged(sender as TextBlock, TextBlock_TextChanged);
         RemoveTextChanged(sender as TextBlock, AutoTooltipTextBlock_TextChanged);
+        // Both features may have added this handler, so Loaded is hooked once only.
+        (sender as TextBlock).Loaded -= TextBlock_Loaded;
+        (sender as TextBlock).Loaded += TextBlock_Loaded;
+    }
+
+    /// <summary>
+    /// Adds the text hooks of the features still on, once each, and checks the text, which may
+    /// have changed while unloaded.
+    /// </summary>
+    private static void TextBlock_Loaded(object sender, RoutedEventArgs e)
+    {
+        var textBlock = (TextBlock)sender;
+        textBlock.Loaded -= TextBlock_Loaded;
+        textBlock.Unloaded += TextBlock_Unloaded;
+        if (GetIsTextTrimmedWatcherEnabled(textBlock))
+        {
+            RemoveTextChanged(textBlock, TextBlock_TextChanged);
+            AddTextChanged(textBlock, TextBlock_TextChanged);
+            TextBlock_TextChanged(textBlock, EventArgs.Empty);
+        }
+        if (GetAutoTooltip(textBlock))
+        {
+            RemoveTextChanged(textBlock, AutoTooltipTextBlock_TextChanged);
+            AddTextChanged(textBlock, AutoTooltipTextBlock_TextChanged);
+            AutoTooltipTextBlock_TextChanged(textBlock, EventArgs.Empty);
+        }
     }
 
     private static void OnTextBlock_SizeChanged(object sender, RoutedEventArgs e)
@@ -226,7 +255,7 @@ public static class TextBlockUtils
         //   updating. Doing it at this very moment may cause the IsTextTrimmed property
         //   to incorrectly tell you that the text is trimmed when it is not (due to
         //   it checking when the visual tree is not yet done computing).
-        textBlock.Dispatcher.BeginInvoke(DispatcherPriority.DataBind, (Action)delegate
+        textBlock.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, (Action)delegate
         {
                                                                                  // Can assume this is not null, otherwise we would have returned already
                                                                                  bool isTextTrimmed = CalculateIsTextTrimmed(textBlock);
@@ -309,6 +338,9 @@ public static class TextBlockUtils
         {
             base.OnAttached();
             AddTextChanged(AssociatedObject, OnTextChanged);
+            // The static descriptor holds the TextBlock while hooked, so the hook goes on unload.
+            AssociatedObject.Loaded += OnLoaded;
+            AssociatedObject.Unloaded += OnUnloaded;
             RefreshHyperlinks();
         }
 
@@ -316,8 +348,21 @@ public static class TextBlockUtils
         {
             base.OnDetaching();
             RemoveTextChanged(AssociatedObject, OnTextChanged);
+            AssociatedObject.Loaded -= OnLoaded;
+            AssociatedObject.Unloaded -= OnUnloaded;
         }
 #endregion
+
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            RemoveTextChanged(AssociatedObject, OnTextChanged);
+            AddTextChanged(AssociatedObject, OnTextChanged);
+        }
+
+        private void OnUnloaded(object sender, RoutedEventArgs e)
+        {
+            RemoveTextChanged(AssociatedObject, OnTextChanged);
+        }
 
         private void OnTextChanged(object sender, EventArgs e)
         {
@@ -397,10 +442,10 @@ public static class TextBlockUtils
         // this behavior is already applied.
         var alreadyAppliedBehavior = Interaction.GetBehaviors(uiElement).OfType<HasHyperLinkBehavior>().Any();
         var behavior = new HasHyperLinkBehavior();
-        // Attaches only when set to true and no behavior of this type is present yet. Setting it
-        // to false does not detach a behavior that is already attached.
+        // Adds (and so attaches) one only when set to true and no behavior of this type is present
+        // yet. Setting it to false does not detach a behavior that is already attached.
         if(!alreadyAppliedBehavior && (bool)e.NewValue)
-            behavior.Attach(uiElement);
+            Interaction.GetBehaviors(uiElement).Add(behavior);
     }
 
     public static void AddHyperlinkClickedHandler(DependencyObject d, RequestNavigateEventHandler handler)

@@ -30,28 +30,29 @@ namespace BelsaTra.GarmeRix
             {
                 if (e.Property == FrameworkElement.WidthProperty)
                 {
-                    DumpPropertyChange(_this, e, FrameworkElement.WidthProperty);
+                    printed = DumpPropertyChange(_this, e, FrameworkElement.WidthProperty);
                 }
 
                 if (e.Property == FrameworkElement.HeightProperty)
                 {
-                    DumpPropertyChange(_this, e, FrameworkElement.HeightProperty);
+                    printed = DumpPropertyChange(_this, e, FrameworkElement.HeightProperty);
                 }
 
                 if (e.Property == Window.WindowStateProperty)
                 {
-                    DumpPropertyChange(_this, e, Window.WindowStateProperty);
+                    printed = DumpPropertyChange(_this, e, Window.WindowStateProperty);
                 }
             }
 
             if (DebugUtil.TRACING_LEVEL < 2)
                 return;
 
-            // The non-short-circuit | makes every call run; a change carries one property, so at
-            // most one call matches. An unlisted property is still logged when it affects measure
-            // and the element's measure is currently valid.
+            // A change already logged above is not logged again. Otherwise the non-short-circuit |
+            // makes every call run; a change carries one property, so at most one call matches. An
+            // unlisted property is still logged when it affects measure and the element's measure
+            // is currently valid.
             if (!(
-                    printed |
+                    printed ||
                     DumpPropertyChange(_this, e, UIElement.VisibilityProperty) |
                     DumpPropertyChange(_this, e, UIElement.IsVisibleProperty) |
                     DumpPropertyChange(_this, e, FrameworkElement.StyleProperty) |

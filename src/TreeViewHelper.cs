@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 namespace BelsaTra.GarmeRix
 {
     /// <summary>
@@ -30,9 +30,9 @@ namespace BelsaTra.GarmeRix
             DependencyProperty.RegisterAttached("SelectedItem", typeof(object), typeof(TreeViewHelper), new UIPropertyMetadata(null, SelectedItemPropertyChanged));
 
         /// <summary>
-        /// At most one behavior per tree view, keyed by the tree.
+        /// At most one behavior per tree view, keyed by the tree, held no longer than the tree.
         /// </summary>
-        private static Dictionary<DependencyObject, TreeViewSelectedItemBehavior> behaviors = new Dictionary<DependencyObject, TreeViewSelectedItemBehavior>();
+        private static ConditionalWeakTable<DependencyObject, TreeViewSelectedItemBehavior> behaviors = new ConditionalWeakTable<DependencyObject, TreeViewSelectedItemBehavior>();
 
         /// <summary>
         /// Safe to call repeatedly. Calling it directly makes the tree push user selection into the
@@ -40,7 +40,7 @@ namespace BelsaTra.GarmeRix
         /// </summary>
         public static void attachTreeView(TreeView treeView)
         {
-            if (!behaviors.ContainsKey(treeView))
+            if (!behaviors.TryGetValue(treeView, out _))
                 behaviors.Add(treeView, new TreeViewSelectedItemBehavior(treeView));
         }
 
@@ -56,7 +56,8 @@ namespace BelsaTra.GarmeRix
 
             attachTreeView(obj as TreeView);
 
-            behaviors[obj].SetTreeViewSelectedItem(e.NewValue);
+            behaviors.TryGetValue(obj, out var behavior);
+            behavior.SetTreeViewSelectedItem(e.NewValue);
         }
 
         private class TreeViewSelectedItemBehavior

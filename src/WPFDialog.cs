@@ -201,6 +201,8 @@ namespace BelsaTra.GarmeRix
 					thumb.MouseDown += this.ResizeThumb_MouseDown;
 					thumb.MouseMove += this.ResizeThumb_MouseMove;
 					thumb.MouseUp += this.ResizeThumb_MouseUp;
+					// A capture lost without a mouse up ends the resize too.
+					thumb.LostMouseCapture += (s, e) => { this.resizeThumbInitialPoint = null; };
 					// A transparent background makes the whole border hit-testable; a null
 					// background would let clicks pass through.
 					thumb.Background = Brushes.Transparent;
@@ -312,8 +314,11 @@ namespace BelsaTra.GarmeRix
 			Drawing.Point p = Forms.Control.MousePosition;
 			this.resizeThumbInitialPoint = new Point(p.X, p.Y);
 			// The start rectangle is stored once, and every move is applied to it rather than to
-			// the current size, so errors do not add up.
-			this.resizeInitialRect = new Rect(this.Left, this.Top, this.Width, this.Height);
+			// the current size, so errors do not add up. The actual size is used, as Width and
+			// Height are NaN for a window sized to its content; as a drag of a system frame does,
+			// the resize ends sizing to content.
+			this.resizeInitialRect = new Rect(this.Left, this.Top, this.ActualWidth, this.ActualHeight);
+			this.SetCurrentValue(SizeToContentProperty, SizeToContent.Manual);
 			thumb.CaptureMouse();
 
 		}
@@ -327,7 +332,8 @@ namespace BelsaTra.GarmeRix
 
 			var thumb = (FrameworkElement)sender;
 			Drawing.Point p = Forms.Control.MousePosition;
-			var deltaPoint = new Point(p.X, p.Y) - this.resizeThumbInitialPoint.Value;
+			// The delta in screen pixels is turned into the device-independent units of the size.
+			var deltaPoint = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice.Transform(new Point(p.X, p.Y) - this.resizeThumbInitialPoint.Value);
 
 			Rect dest = this.resizeInitialRect;
 			// A thumb's alignment decides which edge it moves: Top and Left move the origin and

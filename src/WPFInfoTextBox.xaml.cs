@@ -229,7 +229,8 @@ namespace BelsaTra.GarmeRix
 				current.textBoxGrayed.Visibility = Visibility.Hidden;
 				if (current.textBoxNormal.IsKeyboardFocused == false && current.labelDisplayContent.Content != null)
 				{
-					current.foregroundOfNormalTextBox = current.textBoxNormal.Foreground;
+					// Kept when already hidden, so the brush saved is never the background.
+					current.foregroundOfNormalTextBox ??= current.textBoxNormal.Foreground;
 					current.textBoxNormal.Foreground = current.textBoxNormal.Background; // hide the text
 					current.labelDisplayContent.Visibility = System.Windows.Visibility.Visible;
 				}
@@ -464,7 +465,7 @@ namespace BelsaTra.GarmeRix
 				// The text is only hidden when there is label content to show instead.
 				if (labelDisplayContent.Content != null)
 				{
-					foregroundOfNormalTextBox = textBoxNormal.Foreground;
+					foregroundOfNormalTextBox ??= textBoxNormal.Foreground;
 					textBoxNormal.Foreground = textBoxNormal.Background; // hide the text
 					labelDisplayContent.Visibility = System.Windows.Visibility.Visible;
 				}

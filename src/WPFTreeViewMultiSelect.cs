@@ -247,6 +247,9 @@ namespace BelsaTra.GarmeRix
 
             int anchorIdx = allItems.IndexOf(anchorItem);
             int curIdx = allItems.IndexOf(item);
+            // Without a visible anchor (none yet, or in a collapsed branch) the range is the item.
+            if (anchorIdx < 0)
+                anchorIdx = curIdx;
 
             int startIdx = Math.Min(curIdx, anchorIdx);
             int cnt = Math.Max(curIdx, anchorIdx) - startIdx + 1;

@@ -63,6 +63,7 @@ namespace BelsaTra.GarmeRix
             // Each column gets an equal share: a width of 600 with Columns 3 gives 200 per column.
             var columnWidth = availableSize.Width / this.Columns;
             double heightSoFar = 0.0;
+            double widestColumn = 0.0;
             var colSoFar = 0;
             var ch = new List<UIElement>();
             // Closes a row, whose height is its tallest child. It is only called with a non-empty
@@ -88,6 +89,7 @@ namespace BelsaTra.GarmeRix
                 int cs = Math.Max(1, Math.Min(Grid.GetColumnSpan(child), this.Columns));
                 // Height is unlimited, so the row takes the tallest child's desired height.
                 child.Measure(new Size(columnWidth * cs, Double.PositiveInfinity));
+                widestColumn = Math.Max(widestColumn, child.DesiredSize.Width / cs);
 
                 if (colSoFar + cs > this.Columns)
                 {
@@ -103,7 +105,8 @@ namespace BelsaTra.GarmeRix
                 changeRow();
             }
 
-            return new Size(availableSize.Width, heightSoFar);
+            // With unlimited width, every column is as wide as the widest child needs.
+            return new Size(Double.IsPositiveInfinity(availableSize.Width) ? widestColumn * this.Columns : availableSize.Width, heightSoFar);
         }
 
         protected override Size ArrangeOverride(Size finalSize)

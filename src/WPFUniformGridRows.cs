@@ -17,6 +17,7 @@ namespace BelsaTra.GarmeRix
             var rowHeight = availableSize.Height / this.Rows;
             double widthSoFar = 0.0;
             double columnWidth = 0.0;
+            double tallestRow = 0.0;
             var rowSoFar = 0;
 
             foreach (UIElement child in this.Children)
@@ -28,6 +29,7 @@ namespace BelsaTra.GarmeRix
 
                 int rs = Math.Max(1, Math.Min(Grid.GetRowSpan(child), this.Rows));
                 child.Measure(new Size(Double.PositiveInfinity, rowHeight * rs));
+                tallestRow = Math.Max(tallestRow, child.DesiredSize.Height / rs);
 
                 if (rowSoFar + rs > this.Rows)
                 {
@@ -40,7 +42,8 @@ namespace BelsaTra.GarmeRix
                 rowSoFar += rs;
             }
 
-            return new Size(widthSoFar + columnWidth, availableSize.Height);
+            // With unlimited height, every row is as tall as the tallest child needs.
+            return new Size(widthSoFar + columnWidth, Double.IsPositiveInfinity(availableSize.Height) ? tallestRow * this.Rows : availableSize.Height);
         }
 
         /// <summary>
@@ -97,13 +100,15 @@ namespace BelsaTra.GarmeRix
 
         /// <summary>
         /// Rows and Columns both above 0: children wrap by ColumnSpan as in MeasureH, but every row
-        /// is height / Rows tall, or as tall as the tallest child when the height is unlimited.
+        /// is height / Rows tall, or as tall as the tallest child when the height is unlimited (and
+        /// every column as wide as the widest child needs when the width is).
         /// </summary>
         private Size MeasureBoth(Size availableSize)
         {
             var columnWidth = availableSize.Width / this.Columns;
             var rowHeight = availableSize.Height / this.Rows;
             double tallest = 0.0;
+            double widestColumn = 0.0;
 
             foreach (UIElement child in this.Children)
             {
@@ -115,6 +120,7 @@ namespace BelsaTra.GarmeRix
                 int cs = Math.Max(1, Math.Min(Grid.GetColumnSpan(child), this.Columns));
                 child.Measure(new Size(columnWidth * cs, rowHeight));
                 tallest = Math.Max(tallest, child.DesiredSize.Height);
+                widestColumn = Math.Max(widestColumn, child.DesiredSize.Width / cs);
             }
 
             if (Double.IsPositiveInfinity(rowHeight))
@@ -122,7 +128,7 @@ namespace BelsaTra.GarmeRix
                 rowHeight = tallest;
             }
 
-            return new Size(availableSize.Width, this.Rows * rowHeight);
+            return new Size(Double.IsPositiveInfinity(availableSize.Width) ? widestColumn * this.Columns : availableSize.Width, this.Rows * rowHeight);
         }
 
         private Size ArrangeBoth(Size finalSize)
