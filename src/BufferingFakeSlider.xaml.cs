@@ -30,7 +30,7 @@ namespace BelsaTra.GarmeRix {
 		private static void OnIsInDetachedParentChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) {
 			if (d is BufferingFakeSlider ctrl && e.NewValue is bool) {
 				var styleKey = (bool)e.NewValue ? "Style_SliderThumb" : "Style_SliderThumb";
-				ctrl.thmb.SetResourceReference(StyleProperty, styleKey);
+				ctrl.thumb.SetResourceReference(StyleProperty, styleKey);
 			}
 		}
 		
@@ -67,10 +67,10 @@ namespace BelsaTra.GarmeRix {
 			Stop();
 
 			direction = 1;
-			Thickness marg = thmb.Margin;
-			thmb.Margin = new Thickness { Left = 0, Top = marg.Top, Right = marg.Right, Bottom = marg.Bottom };
+			Thickness margin = thumb.Margin;
+			thumb.Margin = new Thickness { Left = 0, Top = margin.Top, Right = margin.Right, Bottom = margin.Bottom };
 
-			thmb.Visibility = Visibility.Visible;
+			thumb.Visibility = Visibility.Visible;
 
 			slideTimer.IsEnabled = true;
 			slideTimer.Start();
@@ -82,7 +82,7 @@ namespace BelsaTra.GarmeRix {
 		public void Stop() {
 			slideTimer.IsEnabled = false;
 			slideTimer.Stop();
-			thmb.Visibility = Visibility.Collapsed;
+			thumb.Visibility = Visibility.Collapsed;
 			direction = 0;
 		}
 
@@ -92,15 +92,15 @@ namespace BelsaTra.GarmeRix {
 				return;
 			}
 
-			Thickness marg = thmb.Margin;
+			Thickness margin = thumb.Margin;
 
-			double newPos = marg.Left;
+			double newPos = margin.Left;
 			// Each tick moves 2.5% of the travel width. For example, a 220 px grid and a 20 px
 			// thumb give 200 px of travel and 5 px per tick, so one sweep takes 40 ticks, or 2 s.
-			newPos += direction * ((gridSlideMargins.ActualWidth - thmb.ActualWidth) * percentsToMove / 100);
+			newPos += direction * ((gridSlideMargins.ActualWidth - thumb.ActualWidth) * percentsToMove / 100);
 
-			if (newPos >= gridSlideMargins.ActualWidth - thmb.ActualWidth) {
-				newPos = gridSlideMargins.ActualWidth - thmb.ActualWidth;
+			if (newPos >= gridSlideMargins.ActualWidth - thumb.ActualWidth) {
+				newPos = gridSlideMargins.ActualWidth - thumb.ActualWidth;
 				direction = -1;
 			}
 
@@ -110,7 +110,7 @@ namespace BelsaTra.GarmeRix {
 				direction = 1;
 			}
 
-			thmb.Margin = new Thickness { Left = newPos, Top = marg.Top, Right = marg.Right, Bottom = marg.Bottom };
+			thumb.Margin = new Thickness { Left = newPos, Top = margin.Top, Right = margin.Right, Bottom = margin.Bottom };
 		}
 	}
 }

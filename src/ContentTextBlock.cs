@@ -169,11 +169,11 @@ namespace BelsaTra.GarmeRix {
 				return;
 			}
 
-			var addT = AdditionalText?.Trim() ?? "";
+			var trimmedAdditionalText = AdditionalText?.Trim() ?? "";
 			// If everything fits on one line, the first block is hidden and the single line, minus
 			// the suffix, goes into the second block.
 			// The fake text ends with AdditionalText as given, so that is the length cut off.
-			if (lines.Count == 1 && addT.Length > 0 && lines[0].Length >= AdditionalText.Length) {
+			if (lines.Count == 1 && trimmedAdditionalText.Length > 0 && lines[0].Length >= AdditionalText.Length) {
 				firstLineTextBlock.Visibility = Visibility.Collapsed;
 				secondLineTextBlock.Text = lines[0].Substring(0, lines[0].Length - AdditionalText.Length);
 				additionalTextBlock.Text = AdditionalText;
@@ -183,15 +183,15 @@ namespace BelsaTra.GarmeRix {
 				// AdditionalText "(3)", the result is "Hello " / "world " / "(3)".
 				firstLineTextBlock.Text = string.Join("", lines.Take(LinesCount - 1));
 
-				string fSecondLine = string.Join("", lines.Skip(LinesCount - 1));
+				string secondLine = string.Join("", lines.Skip(LinesCount - 1));
 
 				// If the rest is shorter than the suffix, it is shown whole and the suffix block is
 				// cleared.
-				if (addT.Length > 0 && fSecondLine.Length >= AdditionalText.Length) {
-					secondLineTextBlock.Text = fSecondLine.Substring(0, fSecondLine.Length - AdditionalText.Length);
+				if (trimmedAdditionalText.Length > 0 && secondLine.Length >= AdditionalText.Length) {
+					secondLineTextBlock.Text = secondLine.Substring(0, secondLine.Length - AdditionalText.Length);
 					additionalTextBlock.Text = AdditionalText;
 				} else {
-					secondLineTextBlock.Text = fSecondLine;
+					secondLineTextBlock.Text = secondLine;
 					additionalTextBlock.Text = "";
 				}
 			}

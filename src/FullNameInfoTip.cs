@@ -164,8 +164,8 @@ public class FullNameInfoTip : ToolTip
 
     private void AdjustToDPI()
     {
-        double curentZoom = (double) Application.Current.FindResource("appZoom");
-        LayoutTransform = new ScaleTransform(curentZoom, curentZoom);
+        double currentZoom = (double) Application.Current.FindResource("appZoom");
+        LayoutTransform = new ScaleTransform(currentZoom, currentZoom);
     }
 
     private void AdjustSizeAndPosition()

@@ -123,21 +123,21 @@ namespace BelsaTra.GarmeRix {
 			base.OnScrollChanged(e);
 			// The lookup runs on every scroll. A template without PART_TheHeader leaves the header
 			// size unchanged.
-			var hdr = Template.FindName("PART_TheHeader", this) as FrameworkElement;
-			if (hdr == null) {
+			var header = Template.FindName("PART_TheHeader", this) as FrameworkElement;
+			if (header == null) {
 				return;
 			}
  
 			// The limits come from the header element's own MinHeight and MaxHeight, not from the
 			// attached properties.
-			double minHH = hdr.MinHeight;
-			double maxHH = hdr.MaxHeight;
+			double minHeaderHeight = header.MinHeight;
+			double maxHeaderHeight = header.MaxHeight;
 
-			double hhh = maxHH - e.VerticalOffset;
-			if (hhh >= minHH) {
-				hdr.Height = hhh;
+			double headerHeight = maxHeaderHeight - e.VerticalOffset;
+			if (headerHeight >= minHeaderHeight) {
+				header.Height = headerHeight;
 			} else {
-				hdr.Height = minHH;
+				header.Height = minHeaderHeight;
 			}
 			e.Handled = true;
 		}

@@ -681,8 +681,8 @@ namespace BelsaTra.GarmeRix
                                         genericList.Add(item);
                                     }
                                     this.BoundList.Clear();
-                                    var AddRangeMethodInfo = genericListType.GetMethod("AddRange");
-                                    AddRangeMethodInfo.Invoke(this.BoundList, new object[] { genericList });
+                                    var addRangeMethodInfo = genericListType.GetMethod("AddRange");
+                                    addRangeMethodInfo.Invoke(this.BoundList, new object[] { genericList });
                                     break;
                                 }
                             }

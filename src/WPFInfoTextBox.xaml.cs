@@ -348,7 +348,7 @@ namespace BelsaTra.GarmeRix
 
 		/// <summary>
 		/// Keeps HasText in step with the inner box; on the multiple download tab with
-		/// AcceptsReturn on, the text is first rewritten by NormilizeText.
+		/// AcceptsReturn on, the text is first rewritten by NormalizeText.
 		/// </summary>
 		private void textBoxNormal_TextChanged(object sender, TextChangedEventArgs e)
 		{
@@ -365,7 +365,7 @@ namespace BelsaTra.GarmeRix
 					// Cleared before the assignment so the nested TextChanged returns early;
 					// finally restores it even if normalising throws.
 					canUseTextChanged = false;
-					textBoxNormal.Text = NormilizeText(textBoxNormal.Text);
+					textBoxNormal.Text = NormalizeText(textBoxNormal.Text);
 				}
 				finally
 				{
@@ -389,7 +389,7 @@ namespace BelsaTra.GarmeRix
 		/// is shown instead, e.g. three matching links give "3 tracks from Spotify". One or zero
 		/// matches clear LinesArray and join lines with spaces.
 		/// </summary>
-		private string NormilizeText(string inputText)
+		private string NormalizeText(string inputText)
 		{
 			int linesCount = 0;
 

@@ -58,10 +58,10 @@ namespace BelsaTra.GarmeRix
 
 		public WPFListBox():base()
 		{
-			PreviewMouseDoubleClick += RSListBox_PreviewMouseDoubleClick;
+			PreviewMouseDoubleClick += WPFListBox_PreviewMouseDoubleClick;
 		}
 
-		void RSListBox_PreviewMouseDoubleClick(object sender, MouseButtonEventArgs e)
+		void WPFListBox_PreviewMouseDoubleClick(object sender, MouseButtonEventArgs e)
 		{
 			MouseEventHandlerHelper(e);
 		}

@@ -24,10 +24,10 @@ namespace BelsaTra.GarmeRix
 
         public WPFListViewBase()
         {
-            PreviewMouseDoubleClick += RSListViewBase_PreviewMouseDoubleClick;
+            PreviewMouseDoubleClick += WPFListViewBase_PreviewMouseDoubleClick;
         }
 
-        private void RSListViewBase_PreviewMouseDoubleClick(object sender, MouseButtonEventArgs e)
+        private void WPFListViewBase_PreviewMouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
             MouseEventHandlerHelper(e);
         }

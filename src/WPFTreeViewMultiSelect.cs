@@ -406,15 +406,15 @@ namespace BelsaTra.GarmeRix
 
             foreach (var subItem in containerGenerator.Items)
             {
-                var children = containerGenerator.ContainerFromItem(subItem) as TreeViewItem;
-                if (children is not null)
+                var subItemContainer = containerGenerator.ContainerFromItem(subItem) as TreeViewItem;
+                if (subItemContainer is not null)
                 {
-                    tvi = children.ItemContainerGenerator.ContainerFromItem(item) as TreeViewItem;
+                    tvi = subItemContainer.ItemContainerGenerator.ContainerFromItem(item) as TreeViewItem;
 
                     if (tvi is not null)
                         return tvi;
 
-                    tvi = ContainerFromItem(children, item);
+                    tvi = ContainerFromItem(subItemContainer, item);
                     if (tvi is not null)
                         return tvi;
                 }

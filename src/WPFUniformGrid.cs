@@ -65,15 +65,15 @@ namespace BelsaTra.GarmeRix
             double heightSoFar = 0.0;
             double widestColumn = 0.0;
             var colSoFar = 0;
-            var ch = new List<UIElement>();
+            var rowChildren = new List<UIElement>();
             // Closes a row, whose height is its tallest child. It is only called with a non-empty
             // row: the span is capped at Columns, so a wrap can only happen after a child was
             // added.
             Action changeRow = () =>
             {
-                heightSoFar += ch.Max(x => x.DesiredSize.Height);
+                heightSoFar += rowChildren.Max(x => x.DesiredSize.Height);
                 colSoFar = 0;
-                ch.Clear();
+                rowChildren.Clear();
             };
 
             foreach (UIElement child in this.Children)
@@ -86,21 +86,21 @@ namespace BelsaTra.GarmeRix
 
                 // ColumnSpan is clamped to 1..Columns, so an oversized span fills one row.
                 // Example: with Columns 3, spans 2 and 2 put the second child on a new row.
-                int cs = Math.Max(1, Math.Min(Grid.GetColumnSpan(child), this.Columns));
+                int columnSpan = Math.Max(1, Math.Min(Grid.GetColumnSpan(child), this.Columns));
                 // Height is unlimited, so the row takes the tallest child's desired height.
-                child.Measure(new Size(columnWidth * cs, Double.PositiveInfinity));
-                widestColumn = Math.Max(widestColumn, child.DesiredSize.Width / cs);
+                child.Measure(new Size(columnWidth * columnSpan, Double.PositiveInfinity));
+                widestColumn = Math.Max(widestColumn, child.DesiredSize.Width / columnSpan);
 
-                if (colSoFar + cs > this.Columns)
+                if (colSoFar + columnSpan > this.Columns)
                 {
                     changeRow();
                 }
 
-                colSoFar += cs;
-                ch.Add(child);
+                colSoFar += columnSpan;
+                rowChildren.Add(child);
             }
 
-            if (ch.Count > 0)
+            if (rowChildren.Count > 0)
             {
                 changeRow();
             }
@@ -137,23 +137,23 @@ namespace BelsaTra.GarmeRix
             var columnWidth = finalSize.Width / this.Columns;
             double heightSoFar = 0.0;
             var colSoFar = 0;
-            var ch = new List<UIElement>();
+            var rowChildren = new List<UIElement>();
             Action changeRow = () =>
             {
-                var h = ch.Max(x => x.DesiredSize.Height);
+                var h = rowChildren.Max(x => x.DesiredSize.Height);
 
                 colSoFar = 0;
-                foreach (var child in ch)
+                foreach (var child in rowChildren)
                 {
-                    int cs = Math.Max(1, Math.Min(Grid.GetColumnSpan(child), this.Columns));
+                    int columnSpan = Math.Max(1, Math.Min(Grid.GetColumnSpan(child), this.Columns));
                     // Every cell in the row gets the row's height, not the child's own.
-                    child.Arrange(new Rect(colSoFar * columnWidth, heightSoFar, cs * columnWidth, h));
-                    colSoFar += cs;
+                    child.Arrange(new Rect(colSoFar * columnWidth, heightSoFar, columnSpan * columnWidth, h));
+                    colSoFar += columnSpan;
                 }
 
                 heightSoFar += h;
                 colSoFar = 0;
-                ch.Clear();
+                rowChildren.Clear();
             };
 
             foreach (UIElement child in this.Children)
@@ -163,17 +163,17 @@ namespace BelsaTra.GarmeRix
                     continue;
                 }
 
-                var cs = Math.Max(1, Math.Min(Grid.GetColumnSpan(child), this.Columns));
-                if (colSoFar + cs > this.Columns)
+                var columnSpan = Math.Max(1, Math.Min(Grid.GetColumnSpan(child), this.Columns));
+                if (colSoFar + columnSpan > this.Columns)
                 {
                     changeRow();
                 }
 
-                colSoFar += cs;
-                ch.Add(child);
+                colSoFar += columnSpan;
+                rowChildren.Add(child);
             }
 
-            if (ch.Count > 0)
+            if (rowChildren.Count > 0)
             {
                 changeRow();
             }

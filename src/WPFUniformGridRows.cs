@@ -27,11 +27,11 @@ namespace BelsaTra.GarmeRix
                     continue;
                 }
 
-                int rs = Math.Max(1, Math.Min(Grid.GetRowSpan(child), this.Rows));
-                child.Measure(new Size(Double.PositiveInfinity, rowHeight * rs));
-                tallestRow = Math.Max(tallestRow, child.DesiredSize.Height / rs);
+                int rowSpan = Math.Max(1, Math.Min(Grid.GetRowSpan(child), this.Rows));
+                child.Measure(new Size(Double.PositiveInfinity, rowHeight * rowSpan));
+                tallestRow = Math.Max(tallestRow, child.DesiredSize.Height / rowSpan);
 
-                if (rowSoFar + rs > this.Rows)
+                if (rowSoFar + rowSpan > this.Rows)
                 {
                     widthSoFar += columnWidth;
                     columnWidth = 0.0;
@@ -39,7 +39,7 @@ namespace BelsaTra.GarmeRix
                 }
 
                 columnWidth = Math.Max(columnWidth, child.DesiredSize.Width);
-                rowSoFar += rs;
+                rowSoFar += rowSpan;
             }
 
             // With unlimited height, every row is as tall as the tallest child needs.
@@ -55,22 +55,22 @@ namespace BelsaTra.GarmeRix
             var rowHeight = finalSize.Height / this.Rows;
             double widthSoFar = 0.0;
             var rowSoFar = 0;
-            var ch = new List<UIElement>();
+            var columnChildren = new List<UIElement>();
             Action changeColumn = () =>
             {
-                var w = ch.Max(x => x.DesiredSize.Width);
+                var w = columnChildren.Max(x => x.DesiredSize.Width);
 
                 rowSoFar = 0;
-                foreach (var child in ch)
+                foreach (var child in columnChildren)
                 {
-                    int rs = Math.Max(1, Math.Min(Grid.GetRowSpan(child), this.Rows));
-                    child.Arrange(new Rect(widthSoFar, rowSoFar * rowHeight, w, rs * rowHeight));
-                    rowSoFar += rs;
+                    int rowSpan = Math.Max(1, Math.Min(Grid.GetRowSpan(child), this.Rows));
+                    child.Arrange(new Rect(widthSoFar, rowSoFar * rowHeight, w, rowSpan * rowHeight));
+                    rowSoFar += rowSpan;
                 }
 
                 widthSoFar += w;
                 rowSoFar = 0;
-                ch.Clear();
+                columnChildren.Clear();
             };
 
             foreach (UIElement child in this.Children)
@@ -80,17 +80,17 @@ namespace BelsaTra.GarmeRix
                     continue;
                 }
 
-                var rs = Math.Max(1, Math.Min(Grid.GetRowSpan(child), this.Rows));
-                if (rowSoFar + rs > this.Rows)
+                var rowSpan = Math.Max(1, Math.Min(Grid.GetRowSpan(child), this.Rows));
+                if (rowSoFar + rowSpan > this.Rows)
                 {
                     changeColumn();
                 }
 
-                rowSoFar += rs;
-                ch.Add(child);
+                rowSoFar += rowSpan;
+                columnChildren.Add(child);
             }
 
-            if (ch.Count > 0)
+            if (columnChildren.Count > 0)
             {
                 changeColumn();
             }
@@ -117,10 +117,10 @@ namespace BelsaTra.GarmeRix
                     continue;
                 }
 
-                int cs = Math.Max(1, Math.Min(Grid.GetColumnSpan(child), this.Columns));
-                child.Measure(new Size(columnWidth * cs, rowHeight));
+                int columnSpan = Math.Max(1, Math.Min(Grid.GetColumnSpan(child), this.Columns));
+                child.Measure(new Size(columnWidth * columnSpan, rowHeight));
                 tallest = Math.Max(tallest, child.DesiredSize.Height);
-                widestColumn = Math.Max(widestColumn, child.DesiredSize.Width / cs);
+                widestColumn = Math.Max(widestColumn, child.DesiredSize.Width / columnSpan);
             }
 
             if (Double.IsPositiveInfinity(rowHeight))
@@ -145,15 +145,15 @@ namespace BelsaTra.GarmeRix
                     continue;
                 }
 
-                var cs = Math.Max(1, Math.Min(Grid.GetColumnSpan(child), this.Columns));
-                if (colSoFar + cs > this.Columns)
+                var columnSpan = Math.Max(1, Math.Min(Grid.GetColumnSpan(child), this.Columns));
+                if (colSoFar + columnSpan > this.Columns)
                 {
                     row++;
                     colSoFar = 0;
                 }
 
-                child.Arrange(new Rect(colSoFar * columnWidth, row * rowHeight, cs * columnWidth, rowHeight));
-                colSoFar += cs;
+                child.Arrange(new Rect(colSoFar * columnWidth, row * rowHeight, columnSpan * columnWidth, rowHeight));
+                colSoFar += columnSpan;
             }
 
             return finalSize;
