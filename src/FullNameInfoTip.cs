@@ -80,7 +80,7 @@ public class FullNameInfoTip : ToolTip
 
         if (ResizeMode == ResizeModeInfoTip.ResizeToSingleLineTextBlock)
         {
-            // Singe line of text - we need to check width
+            // Single line of text - we need to check width
             textBlock.Measure(new Size(double.PositiveInfinity, textBlock.ActualHeight));
             // Margins are added to ActualWidth because DesiredSize includes them.
             isTrimmed = textBlock.ActualWidth + textBlock.Margin.Left + textBlock.Margin.Right < textBlock.DesiredSize.Width;
@@ -232,8 +232,7 @@ public class FullNameInfoTip : ToolTip
         var headered = this.GetHeaderedControl();
         if (headered != null)
         {
-            var height = headered.ActualHeight;
-            Height = height;
+            Height = headered.ActualHeight;
 
             var point = this.PlacementTarget.TranslatePoint(new Point(), headered);
             this.VerticalOffset -= point.Y;
@@ -253,11 +252,10 @@ public class FullNameInfoTip : ToolTip
         {
             // Six pixels taller than the text, 3 above and 3 below, with the top shifted up 3 to
             // center it.
-            var height = textBlock.ActualHeight + (1 * 6);
-            Height = height;
+            Height = textBlock.ActualHeight + 6;
 
             var point = PlacementTarget.TranslatePoint(new Point(), textBlock);
-            this.VerticalOffset -= point.Y + 1 * 3;
+            this.VerticalOffset -= point.Y + 3;
 
             var contentFramework = this.Content as FrameworkElement;
             if (contentFramework != null)
@@ -272,8 +270,7 @@ public class FullNameInfoTip : ToolTip
         var textBlock = PlacementTarget as TextBlock;
         if(textBlock != null)
         {
-            var width = textBlock.ActualWidth;
-            Width = width;
+            Width = textBlock.ActualWidth;
 
             var point = PlacementTarget.TranslatePoint(new Point(), textBlock);
             this.VerticalOffset -= 1;

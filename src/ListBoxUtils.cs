@@ -466,7 +466,7 @@ namespace BelsaTra.GarmeRix
                 else
                 {
                     UpdateTarget();
-                    (Interaction.GetBehaviors(listBox)).Remove(this);
+                    Interaction.GetBehaviors(listBox).Remove(this);
                     return;
                 }
 

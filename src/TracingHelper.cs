@@ -16,7 +16,6 @@ namespace BelsaTra.GarmeRix
             // Tracing levels below 2 turn this off.
             if (DebugUtil.TRACING_LEVEL < 2)
                 return;
-            var name = WpfDebuggingUtils.GetName(_this);
             Dump("OnChildDesiredSizeChanged", child);
         }
 

@@ -54,7 +54,7 @@ namespace BelsaTra.GarmeRix
             if (tv == null)
                 return;
 
-            attachTreeView(obj as TreeView);
+            attachTreeView(tv);
 
             behaviors.TryGetValue(obj, out var behavior);
             behavior.SetTreeViewSelectedItem(e.NewValue);

@@ -43,7 +43,7 @@ namespace BelsaTra.GarmeRix
 		/// </summary>
 		public object OkContent
 		{
-			get { return (object)this.GetValue(OkContentProperty); }
+			get { return this.GetValue(OkContentProperty); }
 			set { this.SetValue(OkContentProperty, value); }
 		}
 		/// <summary>
@@ -67,7 +67,7 @@ namespace BelsaTra.GarmeRix
 		/// </summary>
 		public object CancelContent
 		{
-			get { return (object)this.GetValue(CancelContentProperty); }
+			get { return this.GetValue(CancelContentProperty); }
 			set { this.SetValue(CancelContentProperty, value); }
 		}
 		/// <summary>
@@ -83,7 +83,7 @@ namespace BelsaTra.GarmeRix
 		/// </summary>
 		public object LeftButtonContent
 		{
-			get { return (object)this.GetValue(LeftButtonContentProperty); }
+			get { return this.GetValue(LeftButtonContentProperty); }
 			set { this.SetValue(LeftButtonContentProperty, value); }
 		}
 		/// <summary>
@@ -104,7 +104,7 @@ namespace BelsaTra.GarmeRix
 		/// </summary>
 		public object AdditionalButtonsArea
 		{
-			get { return (object)this.GetValue(AdditionalButtonsAreaProperty); }
+			get { return this.GetValue(AdditionalButtonsAreaProperty); }
 			set { this.SetValue(AdditionalButtonsAreaProperty, value); }
 		}
 		/// <summary>
@@ -112,7 +112,7 @@ namespace BelsaTra.GarmeRix
 		/// </summary>
 		public object CustomTitle
 		{
-			get { return (object)this.GetValue(CustomTitleProperty); }
+			get { return this.GetValue(CustomTitleProperty); }
 			set { this.SetValue(CustomTitleProperty, value); }
 		}
 		/// <summary>
@@ -120,7 +120,7 @@ namespace BelsaTra.GarmeRix
 		/// </summary>
 		public object Footer
 		{
-			get { return (object)this.GetValue(FooterProperty); }
+			get { return this.GetValue(FooterProperty); }
 			set { this.SetValue(FooterProperty, value); }
 		}
 
@@ -291,7 +291,7 @@ namespace BelsaTra.GarmeRix
 
 			// The caption height follows the border's top margin plus the scaled title bar, so it
 			// is recomputed after the margin changes in either branch.
-			WindowChrome windowChrome = WindowChrome.GetWindowChrome((Window)this);
+			WindowChrome windowChrome = WindowChrome.GetWindowChrome(this);
 			if (windowChrome != null && windowChrome.IsFrozen)
 			{
 				// A chrome set by a style is frozen, so the window takes its own copy to adjust.

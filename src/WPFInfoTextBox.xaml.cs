@@ -412,7 +412,7 @@ namespace BelsaTra.GarmeRix
 		{
 			// Only Environment.NewLine pairs are replaced; a lone line feed or carriage return
 			// stays.
-			return inputText.Replace(Environment.NewLine, new string(' ', 1)) ;
+			return inputText.Replace(Environment.NewLine, " ");
 		}
 
 		private void textBoxNormal_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)

@@ -103,7 +103,7 @@ namespace BelsaTra.GarmeRix
         #endregion // Constructors
 
         /// <summary>
-        /// Redifine Placement of Popup, according to the desired placement mode
+        /// Redefine Placement of Popup, according to the desired placement mode
         /// </summary>
         private void OnPlacementChanged()
         {
@@ -127,7 +127,7 @@ namespace BelsaTra.GarmeRix
                     break;
             }
             if (replace)
-            {// redifine placement
+            {// redefine placement
                 // Setting Custom re-enters this method through the changed callback, where the
                 // default branch ends the recursion.
                 Placement = PlacementMode.Custom;

@@ -55,7 +55,7 @@ namespace BelsaTra.GarmeRix
         private static void OnPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             // Unchanged values are ignored to avoid needless source refreshes.
-            if (!object.Equals(e.OldValue, e.NewValue) && (d as WPFStateIcon) is WPFStateIcon wpfStateIcon)
+            if (!object.Equals(e.OldValue, e.NewValue) && d is WPFStateIcon wpfStateIcon)
             {
                 wpfStateIcon.UpdateImageSource();
             }

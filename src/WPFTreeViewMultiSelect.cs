@@ -375,8 +375,6 @@ namespace BelsaTra.GarmeRix
             if (VisualTreeHelper.GetChild(itemsPresenter, 0) is not VirtualizingStackPanel itemsHostPanel)
                 return null;
 
-            var children = itemsHostPanel.Children;
-
             int index = itemsControl.Items.IndexOf(node);
             if (index < 0)
             {
