@@ -20,7 +20,7 @@ namespace BelsaTra.GarmeRix
 		/// </summary>
 		public static void InitializeXamlComponent(Type type, Action fn) {
 			if (nestingDepth == 0) {
-				topLevelInitializeXamlComponent = new HpcHelperNET($"InitializeXamlComponent_TOP_LEVEL");
+				topLevelInitializeXamlComponent = new HpcHelperNET("InitializeXamlComponent_TOP_LEVEL");
 			}
 			nestingDepth++;
 			try {
